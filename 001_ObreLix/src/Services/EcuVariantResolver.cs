@@ -1,0 +1,39 @@
+using VelteVan.Core.Models;
+
+namespace ObreLix.Services;
+
+/// <summary>
+/// Determines the ECU variant from the parsed EcuInfo.
+/// </summary>
+public static class EcuVariantResolver
+{
+    // Key = (BikeManufacturer, BikeModel)
+    private static readonly HashSet<(byte Mfr, byte Model)> TwoCylinderR15 = new()
+    {
+        (0x01, 10),
+        (0x01, 25),
+        (0x01, 26),
+        (0x01, 11),
+    };
+
+    private static readonly HashSet<(byte Mfr, byte Model)> TwoCylinder = new()
+    {
+    };
+
+    /// <summary>
+    /// Returns the correct EcuVariant for the detected bike, or DcOneCylinder as default.
+    /// </summary>
+    public static EcuVariant Resolve(EcuInfo info)
+    {
+        // Both bytes must match, so the same model number under another manufacturer is a
+        // different key.
+        var key = (info.BikeManufacturer, info.BikeModel);
+
+        // Checked first, so a key present in both sets resolves to TwoCylinderR15.
+        if (TwoCylinderR15.Contains(key))   return EcuVariant.TwoCylinderR15;
+        if (TwoCylinder.Contains(key))      return EcuVariant.TwoCylinder;
+
+        // Any bike in neither set, including unknown manufacturers, gets this fallback.
+        return EcuVariant.DcOneCylinder;
+    }
+}
