@@ -1,13 +1,10 @@
 namespace VelteVan.Core.Models;
 
 /// <summary>Identification data read from the ECU.</summary>
-public sealed record EcuInfo
+public sealed partial class EcuInfo
 {
     /// <summary>ECU part number (8 ASCII characters).</summary>
-    public required string PartNumber { get; init; }
-
-    /// <summary>Firmware version number (e.g. 142).</summary>
-    public int FwVersion { get; init; }
+    public string PartNumber { get; init; } = string.Empty;
 
     /// <summary>MODEL string sent in the OK response.</summary>
     public string? Model { get; init; }

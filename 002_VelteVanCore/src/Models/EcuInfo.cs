@@ -8,7 +8,7 @@ namespace VelteVan.Core.Models;
 /// Parsed payload of the ECU info response. Carries the user name, unique ID, firmware
 /// version, ECU counters, dates, and bike-type / RPM-limit / upgrade bytes.
 /// </summary>
-public sealed class EcuInfo
+public sealed partial class EcuInfo
 {
     public string Username { get; init; } = string.Empty;
     public string UniqueId { get; init; } = string.Empty;

@@ -1,18 +1,6 @@
 namespace VelteVan.Core.Models;
 
 /// <summary>
-/// Which top-level settings block a <see cref="MiscField"/> belongs to.
-/// </summary>
-public enum MiscBlock
-{
-    /// <summary>
-    /// Core is 0, so default(MiscBlock) is Core. Find keys on this value together with the label.
-    /// </summary>
-    Core,
-    Extended,
-}
-
-/// <summary>
 /// One labelled byte inside an ECUMisc sub-block: its section, label,
 /// block and global byte offset.
 /// </summary>
