@@ -8,14 +8,14 @@ namespace ObreLix.Converters;
 public class ErrorStatusToBrushConverter : IValueConverter
 {
     /// <summary>
-    /// Error and Fault each get their own brush, and every other ErrorStatus gets a third. Anything
+    /// Active (red) and Persistent (yellow) each get their own brush, and every other ErrorStatus gets a third. Anything
     /// that is not an ErrorStatus, including null, gives Transparent.
     /// </summary>
     public object Convert(object value, Type t, object p, CultureInfo c)
         => value is ErrorStatus e ? e switch
         {
-            ErrorStatus.Error   => new SolidColorBrush(Color.FromRgb(0xFF, 0x44, 0x44)),
-            ErrorStatus.Fault   => new SolidColorBrush(Color.FromRgb(0xFF, 0xCC, 0x00)),
+            ErrorStatus.Active  => new SolidColorBrush(Color.FromRgb(0xFF, 0x44, 0x44)),
+            ErrorStatus.Persistent => new SolidColorBrush(Color.FromRgb(0xFF, 0xCC, 0x00)),
             _                   => new SolidColorBrush(Color.FromRgb(0x3D, 0xDC, 0x84)),
         } : Brushes.Transparent;
     /// <summary>
@@ -27,10 +27,10 @@ public class ErrorStatusToBrushConverter : IValueConverter
 public class ErrorStatusToForegroundConverter : IValueConverter
 {
     /// <summary>
-    /// Only Fault gets the dark foreground. Everything else, including null, is white.
+    /// Only Persistent (on yellow) gets the dark foreground. Everything else, including null, is white.
     /// </summary>
     public object Convert(object value, Type t, object p, CultureInfo c)
-        => value is ErrorStatus e && e == ErrorStatus.Fault
+        => value is ErrorStatus e && e == ErrorStatus.Persistent
             ? new SolidColorBrush(Color.FromRgb(0x22, 0x22, 0x22))
             : Brushes.White;
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => throw new NotSupportedException();

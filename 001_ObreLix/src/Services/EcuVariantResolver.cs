@@ -21,7 +21,7 @@ public static class EcuVariantResolver
     };
 
     /// <summary>
-    /// Returns the correct EcuVariant for the detected bike, or DcOneCylinder as default.
+    /// Returns the correct EcuVariant for the detected bike, or SingleCylinder as default.
     /// </summary>
     public static EcuVariant Resolve(EcuInfo info)
     {
@@ -34,6 +34,6 @@ public static class EcuVariantResolver
         if (TwoCylinder.Contains(key))      return EcuVariant.TwoCylinder;
 
         // Any bike in neither set, including unknown manufacturers, gets this fallback.
-        return EcuVariant.DcOneCylinder;
+        return EcuVariant.SingleCylinder;
     }
 }

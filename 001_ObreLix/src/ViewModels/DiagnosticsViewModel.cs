@@ -48,22 +48,22 @@ public partial class DiagnosticsViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _rpmState = "—";
 
     // Error states
-    [ObservableProperty] private ErrorStatus _errTPS = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errMAP = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errIAT = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errVehicleDown = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errETemp = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errO2 = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errVBAT = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errAux = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errInjector1 = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errInjector2 = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errFuelPump = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errRadFan = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errSpark1 = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errSpark2 = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errPSU5V = ErrorStatus.NotActive;
-    [ObservableProperty] private ErrorStatus _errO2Heater = ErrorStatus.NotActive;
+    [ObservableProperty] private ErrorStatus _errTPS = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errMAP = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errIAT = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errVehicleDown = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errETemp = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errO2 = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errVBAT = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errAux = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errInjector1 = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errInjector2 = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errFuelPump = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errRadFan = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errSpark1 = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errSpark2 = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errPSU5V = ErrorStatus.Clear;
+    [ObservableProperty] private ErrorStatus _errO2Heater = ErrorStatus.Clear;
 
     public DiagnosticsViewModel(IBleService ble)
     {

@@ -43,6 +43,7 @@ namespace VelteVan.Core.BLE
         private CancellationTokenSource? _loopCts;
         private volatile byte[]? _responsePayload;
         private volatile bool _diagnosticsRunning;
+        private bool _diagnosticsPaused;
 
         private BluetoothLEAdvertisementWatcher? _watcher;
 
@@ -401,12 +402,20 @@ namespace VelteVan.Core.BLE
         private async Task StopDiagnosticsIfRunningAsync(CancellationToken ct)
         {
             if (_diagnosticsRunning)
+            {
                 await StopDiagnosticsAsync(ct);
+                _diagnosticsPaused = true;
+            }
         }
 
-        private Task RestartDiagnosticsIfStoppedAsync(CancellationToken ct)
+        /// <summary>
+        /// Resumes the stream only when StopDiagnosticsIfRunningAsync paused it for the command.
+        /// </summary>
+        private async Task RestartDiagnosticsIfStoppedAsync(CancellationToken ct)
         {
-            return Task.CompletedTask;
+            if (!_diagnosticsPaused) return;
+            _diagnosticsPaused = false;
+            await StartDiagnosticsAsync(ct);
         }
 
         /// <summary>

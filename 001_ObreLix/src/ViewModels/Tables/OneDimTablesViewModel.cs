@@ -230,8 +230,8 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
     /// Multipliers of zero or below count as 1, which keeps the divisions in the value and axis
     /// checks defined.
     /// </summary>
-    private int EffRawMult => Math.Max(1, SelectedEntry?.Table?.RawMultiplier ?? 1);
-    private int EffConvMult => Math.Max(1, SelectedEntry?.Table?.ConvMultiplier ?? 1);
+    private int EffRawMult => OneDimDisplay.EffectiveMultiplier(SelectedEntry?.Table?.RawMultiplier ?? 1);
+    private int EffConvMult => OneDimDisplay.EffectiveMultiplier(SelectedEntry?.Table?.ConvMultiplier ?? 1);
 
     [RelayCommand] public void AdjustPlus1() => AdjustSelected(+1);
     [RelayCommand] public void AdjustMinus1() => AdjustSelected(-1);
@@ -502,8 +502,8 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
 
     private void PopulateGrid(OneDimTable t)
     {
-        int rm = Math.Max(1, t.RawMultiplier);
-        int cm = Math.Max(1, t.ConvMultiplier);
+        int rm = OneDimDisplay.EffectiveMultiplier(t.RawMultiplier);
+        int cm = OneDimDisplay.EffectiveMultiplier(t.ConvMultiplier);
         AxisHeaders.Clear();
         for (int c = 0; c < N; c++)
             AxisHeaders.Add(new AxisHeaderViewModel
@@ -553,8 +553,8 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
 
     private static string BuildMeta(OneDimTable t)
     {
-        int rm = Math.Max(1, t.RawMultiplier);
-        int cm = Math.Max(1, t.ConvMultiplier);
+        int rm = OneDimDisplay.EffectiveMultiplier(t.RawMultiplier);
+        int cm = OneDimDisplay.EffectiveMultiplier(t.ConvMultiplier);
         var axRange = $"[{(long)t.MinRaw * rm}…{(long)t.MaxRaw * rm}]";
         return $"axis {(t.IsRawSigned ? "signed" : "unsigned")} {axRange} ×{rm}    " +
                $"value {(t.IsConvSigned ? "signed" : "unsigned")} ×{cm}    offset {t.ConvOffset}    " +

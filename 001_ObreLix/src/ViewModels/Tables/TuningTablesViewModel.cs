@@ -286,12 +286,12 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
         else if (entry.EntryType == TableEntryType.AfrTable)
         {
             // AFR tables use the same chunked read, always from the base tables.
-            var r1 = await _ble.ReadTable2DAsync(entry.Address, 0x7F, isUserTable: false);
+            var r1 = await _ble.ReadTable2DAsync(entry.Address, 0x7F, userTable: false);
             if (!r1.Success) { StatusMessage = "Read failed: " + r1.ErrorMessage; return false; }
 
             var part2Addr = (ushort)(entry.Address + 0x7F + 1);
             byte p2Len    = 100;
-            var r2 = await _ble.ReadTable2DAsync(part2Addr, p2Len, isUserTable: false);
+            var r2 = await _ble.ReadTable2DAsync(part2Addr, p2Len, userTable: false);
             if (!r2.Success) { StatusMessage = "Read part 2 failed: " + r2.ErrorMessage; return false; }
 
             entry.AfrTable = AfrTable.FromSplitResponses(r1.Payload, r2.Payload);
@@ -349,11 +349,11 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
                 var p1 = entry.AfrTable.ToWirePayloadPart1();
                 var p2 = entry.AfrTable.ToWirePayloadPart2();
 
-                var w1 = await _ble.WriteTable2DAsync(entry.Address, p1, isUserTable: false);
+                var w1 = await _ble.WriteTable2DAsync(entry.Address, p1, userTable: false);
                 if (!w1.Success) { StatusMessage = "Write failed: " + w1.ErrorMessage; return; }
 
                 var part2Addr = (ushort)(entry.Address + 0x7F + 1);
-                var w2 = await _ble.WriteTable2DAsync(part2Addr, p2, isUserTable: false);
+                var w2 = await _ble.WriteTable2DAsync(part2Addr, p2, userTable: false);
                 if (!w2.Success) { StatusMessage = "Write part 2 failed: " + w2.ErrorMessage; return; }
             }
 
@@ -973,7 +973,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
         // angle and MAP entries in the user group start with "Base" and track Load. Renaming a
         // label changes this.
         bool isUser    = SelectedEntry.Label.StartsWith("User");
-        int  loadIndex = isUser ? frame.TPS_Percent : frame.Load;
+        byte loadIndex = isUser ? frame.TPS_Percent : frame.Load;
 
         var result = TableTracker.Calculate(rpmAxis, loadAxis, frame.RPM_Raw, loadIndex);
 
