@@ -8,8 +8,8 @@ namespace ObreLix.Converters;
 public class ErrorStatusToBrushConverter : IValueConverter
 {
     /// <summary>
-    /// Active (red) and Persistent (yellow) each get their own brush, and every other ErrorStatus gets a third. Anything
-    /// that is not an ErrorStatus, including null, gives Transparent.
+    /// Active (red) and Persistent (yellow) each get their own brush, and every other ErrorStatus
+    /// gets a third. Anything that is not an ErrorStatus, including null, gives Transparent.
     /// </summary>
     public object Convert(object value, Type t, object p, CultureInfo c)
         => value is ErrorStatus e ? e switch
@@ -27,7 +27,8 @@ public class ErrorStatusToBrushConverter : IValueConverter
 public class ErrorStatusToForegroundConverter : IValueConverter
 {
     /// <summary>
-    /// Only Persistent (on yellow) gets the dark foreground. Everything else, including null, is white.
+    /// Only Persistent (on yellow) gets the dark foreground. Everything else, including null, is
+    /// white.
     /// </summary>
     public object Convert(object value, Type t, object p, CultureInfo c)
         => value is ErrorStatus e && e == ErrorStatus.Persistent
