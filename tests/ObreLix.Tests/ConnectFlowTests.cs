@@ -1,4 +1,6 @@
+using System.Reactive.Linq;
 using ObreLix.Services;
+using ObreLix.ViewModels;
 using VelteVan.Core.BLE;
 using VelteVan.Core.Models;
 
@@ -42,4 +44,24 @@ public class ConnectFlowTests
     [InlineData(0x01, 12, EcuVariant.SingleCylinder)]
     public void ResolveMatchesMakeAndModelTogether(byte make, byte model, EcuVariant expected)
         => Assert.Equal(expected, EcuVariantResolver.Resolve(new EcuInfo { BikeManufacturer = make, BikeModel = model }));
+
+    [Fact]
+    public void LinkDropReEnablesConnectForTheSelectedDevice()
+    {
+        // No state is pushed, so the handler that needs the WPF dispatcher never runs; the test
+        // sets IsConnected as that handler does.
+        var ble = new MiscValuesViewModelTests.RecordingBle { ConnectionStates = Observable.Never<BleConnectionState>() };
+        var vm = new ConnectViewModel(ble, null!, null!, null!, null!, null!, null!, null!)
+        {
+            SelectedDevice = new BleDeviceInfo(0xAABBCCDDEEFF, "B_SIM-PG1", -42),
+            IsConnected = true,
+        };
+        int raised = 0;
+        vm.ConnectCommand.CanExecuteChanged += (_, _) => raised++;
+
+        vm.IsConnected = false;
+
+        Assert.Equal(1, raised);
+        Assert.True(vm.ConnectCommand.CanExecute(null));
+    }
 }

@@ -99,4 +99,19 @@ public class LayoutTests
 
         Assert.False(Layout(0x02, 90).Fuel_PulseWidth_Adjust2.IsAvailable);
     }
+
+    [Fact]
+    public void Gen1_sub_tables_overlap_no_table()
+    {
+        var l = Layout(0xF5, 90);
+        var tables = new[]
+        {
+            l.Fuel_PulseWidth1, l.Spark_Angle1, l.AFR_Target1, l.Fuel_Angle2D, l.Secondary_Load_Conversion,
+            l.Fuel_PulseWidth_Adjust1, l.Spark_Angle_Adjust1,
+        };
+
+        foreach (var sub in new[] { l.AFR_Target1_SubTable, l.Fuel_PulseWidth_Adjust1_SubTable, l.Spark_Angle_Adjust1_SubTable })
+            Assert.All(tables, t => Assert.True(sub.Address + SubTable.DataBytes <= t.Address
+                                                || sub.Address >= t.Address + TuningTable.TotalPayloadBytes));
+    }
 }

@@ -82,6 +82,19 @@ public class LiveDataTests
         Assert.Throws<ArgumentException>(() => DiagnosticsFrame.Parse(new byte[DiagnosticsFrame.FrameBytes - 1], 0));
     }
 
+    [Fact]
+    public void Csv_row_writes_both_fuel_start_angles_and_the_end_angle_once()
+    {
+        var d = Diag();
+        d[8] = 7; d[9] = 9;            // fuel start angles 21° and 27°
+        d[16] = 0x21; d[17] = 0x01;    // fuel end angle 289
+
+        var cols = DiagnosticsFrame.Parse(d, 0).ToCsvRow("t").Split(',');
+
+        Assert.Equal(new[] { "t", "0", "0", "0", "0", "4660", "21", "27", "-10", "20" }, cols[..10]);
+        Assert.Single(cols, "289");
+    }
+
     [Theory]
     [InlineData(0xB2, RPMStateValue.Accel, true, true, true, 300)]
     [InlineData(0x80, RPMStateValue.Steady, true, false, false, 44)]

@@ -114,8 +114,11 @@ public class MiscValuesViewModelTests
     private static IEnumerable<MiscFieldViewModel> Fields(MiscValuesViewModel vm)
         => vm.Groups.SelectMany(g => g.Sections).SelectMany(s => s.Fields);
 
-    /// <summary>The simulator, with the misc writes it is sent recorded and one address made to fail.</summary>
-    private sealed class RecordingBle : IBleService
+    /// <summary>
+    /// The simulator, with the misc writes it is sent recorded, one address made to fail and its
+    /// connection states replaceable.
+    /// </summary>
+    internal sealed class RecordingBle : IBleService
     {
         private readonly SimBleService _sim = new();
         public List<(ushort Address, byte[] Data)> Writes { get; } = [];
@@ -131,7 +134,8 @@ public class MiscValuesViewModelTests
 
         public BleConnectionState ConnectionState => _sim.ConnectionState;
         public bool IsConnected => _sim.IsConnected;
-        public IObservable<BleConnectionState> ConnectionStateChanged => _sim.ConnectionStateChanged;
+        public IObservable<BleConnectionState>? ConnectionStates { get; init; }
+        public IObservable<BleConnectionState> ConnectionStateChanged => ConnectionStates ?? _sim.ConnectionStateChanged;
         public IObservable<BleDeviceInfo> StartScan() => _sim.StartScan();
         public void StopScan() => _sim.StopScan();
         public Task<bool> ConnectAsync(BleDeviceInfo device, CancellationToken ct = default) => _sim.ConnectAsync(device, ct);

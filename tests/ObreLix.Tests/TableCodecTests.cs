@@ -90,6 +90,35 @@ public class TableCodecTests
         Assert.Equal(wire, AfrTable.FromWirePayload(wire).ToWirePayload());
     }
 
+    [Fact]
+    public void Afr_cell_adjust_clamps_to_the_tables_own_limits()
+    {
+        var wire = new byte[AfrTable.TotalPayloadBytes];
+        wire[0] = 160;                      // 16.0 AFR
+        wire[224] = 180; wire[225] = 100;   // max 18.0, min 10.0
+        var t = AfrTable.FromWirePayload(wire);
+
+        Assert.Equal(16.5, t.WithCellAdjusted(0, 0, 0.5).GetCell(0, 0), 6);
+        Assert.Equal(18.0, t.WithCellAdjusted(0, 0, 5).GetCell(0, 0), 6);
+        Assert.Equal(15.0, t.WithCellAdjusted(0, 0, 5, maxAfr: 15.0).GetCell(0, 0), 6);
+
+        // A signed table of −2.0 to 2.0 keeps a negative cell.
+        wire[0] = 0xFB; wire[224] = 20; wire[225] = 0xEC; wire[227] = 1;
+        Assert.Equal(-0.7, AfrTable.FromWirePayload(wire).WithCellAdjusted(0, 0, -0.2).GetCell(0, 0), 6);
+    }
+
+    [Fact]
+    public void Data_only_sub_table_shorter_than_the_grid_serialises_with_zero_cells()
+    {
+        var data = Enumerable.Range(1, 12).Select(i => (byte)i).ToArray();
+        var t = SubTable.FromDataOnlyPayload(new byte[] { 0x51, 0x42, 12, 0 }.Concat(data).ToArray(), 12);
+
+        var full = t.ToFullPayload();
+        Assert.Equal(data.Concat(new byte[12]).Concat(SubTable.DefaultLoadAxis).Concat(new byte[12]), full);
+        Assert.Equal((12, 0), (t.GetCell(1, 5), t.GetCell(3, 5)));
+        Assert.Equal(data, t.ToWirePayload());
+    }
+
     [Theory]
     [InlineData(0, 246, 24.6)]
     [InlineData(1, -10, -1.0)]

@@ -27,7 +27,8 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
 
     [ObservableProperty] private bool   _isScanning;
     [ObservableProperty] private bool   _isConnecting;
-    [ObservableProperty] private bool   _isConnected;
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ConnectCommand))]
+    private bool _isConnected;
     [ObservableProperty] private string _scanButtonText = "Scan";
     [ObservableProperty] private string _statusMessage = string.Empty;
     [ObservableProperty] private bool   _hasStatusMessage;
@@ -175,8 +176,8 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
         finally
         {
             IsConnecting = false;
-            // CanConnect also depends on IsConnecting and IsConnected, which do not raise the
-            // command's CanExecuteChanged themselves, so it is raised here.
+            // CanConnect also depends on IsConnecting, which does not raise the command's
+            // CanExecuteChanged itself, so it is raised here.
             ConnectCommand.NotifyCanExecuteChanged();
         }
     }

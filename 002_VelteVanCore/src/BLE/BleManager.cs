@@ -61,6 +61,7 @@ namespace VelteVan.Core.BLE
         private readonly SemaphoreSlim _bleSignal = new(0);
         private readonly SemaphoreSlim _responseReady = new(0);
         private readonly object _responseLock = new();
+        private readonly SemaphoreSlim _commandGate = new(1, 1);
 
         private readonly Subject<DiagnosticsFrame>    _diagSubject  = new();
         private readonly BehaviorSubject<BleConnectionState> _connSubject = new(BleConnectionState.Disconnected);
@@ -83,6 +84,7 @@ namespace VelteVan.Core.BLE
         {
             var seen = new System.Collections.Generic.Dictionary<ulong, string>();
 
+            StopScan();
             _watcher = new BluetoothLEAdvertisementWatcher
             {
                 ScanningMode = BluetoothLEScanningMode.Active
@@ -392,11 +394,12 @@ namespace VelteVan.Core.BLE
         public void OnKeepaliveTimer()
         {
             if (!IsConnected) return;
-            // The ping goes through SendRawAsync, which does not update _lastCommandTickUtc. Once
-            // idle reaches 15000 ms, every tick sends another ping until a real command runs.
+            // The ping takes its turn through SendAndWaitAsync like a command, so its reply never
+            // reaches a command's wait. It is skipped while a command is in flight, and as it
+            // updates _lastCommandTickUtc, pings repeat every 15000 ms while the link is idle.
             long idleMs = (DateTime.UtcNow.Ticks - Interlocked.Read(ref _lastCommandTickUtc)) / TimeSpan.TicksPerMillisecond;
-            if (idleMs >= KeepaliveIdleMs)
-                _ = SendRawAsync(PacketBuilder.BuildReadInfo(NextSeq()));
+            if (idleMs >= KeepaliveIdleMs && _commandGate.CurrentCount > 0)
+                _ = SendAndWaitAsync(PacketBuilder.BuildReadInfo(NextSeq()), CancellationToken.None);
         }
 
         private async Task StopDiagnosticsIfRunningAsync(CancellationToken ct)
@@ -419,46 +422,53 @@ namespace VelteVan.Core.BLE
         }
 
         /// <summary>
-        /// Only one command may be in flight, because there is a single response slot. Stale
-        /// releases are drained under the lock first, so a late reply to an earlier command or
-        /// keep-alive ping cannot satisfy this wait.
+        /// Only one command may be in flight, because there is a single response slot, so the gate
+        /// holds the next command or ping until this one's reply or timeout. Stale releases are
+        /// drained under the lock first, so a late reply to an earlier command cannot satisfy
+        /// this wait.
         /// </summary>
         private async Task<CommandResult> SendAndWaitAsync(byte[] frame, CancellationToken ct)
         {
-            lock (_responseLock)
-            {
-                _responsePayload = null;
-                while (_responseReady.CurrentCount > 0)
-                    _responseReady.Wait(0);
-            }
-
-            await SendRawAsync(frame);
-            Interlocked.Exchange(ref _lastCommandTickUtc, DateTime.UtcNow.Ticks);
-
-            using var timeout = new CancellationTokenSource(CommandTimeoutMs);
-            using var linked  = CancellationTokenSource.CreateLinkedTokenSource(ct, timeout.Token);
-
+            // Commands and keep-alive pings take turns at the single response slot.
+            await _commandGate.WaitAsync();
             try
             {
-                await _responseReady.WaitAsync(linked.Token);
-            }
-            catch (OperationCanceledException)
-            {
-                // Separates the 3000 ms command timeout from cancellation by the caller.
-                return timeout.IsCancellationRequested
-                    ? CommandResult.Timeout()
-                    : CommandResult.Fail(0, "Cancelled");
-            }
+                lock (_responseLock)
+                {
+                    _responsePayload = null;
+                    while (_responseReady.CurrentCount > 0)
+                        _responseReady.Wait(0);
+                }
 
-            var payload = _responsePayload;
-            if (payload is null || payload.Length == 0)
-                return CommandResult.Fail(0, "Empty response");
+                await SendRawAsync(frame);
+                Interlocked.Exchange(ref _lastCommandTickUtc, DateTime.UtcNow.Ticks);
 
-            // Only a first payload byte of 0x51 counts as success. Any other first byte becomes
-            // the failure code.
-            return payload[0] == 0x51
-                ? CommandResult.Ok(payload)
-                : CommandResult.Fail(payload[0], $"Device returned 0x{payload[0]:X2}");
+                using var timeout = new CancellationTokenSource(CommandTimeoutMs);
+                using var linked  = CancellationTokenSource.CreateLinkedTokenSource(ct, timeout.Token);
+
+                try
+                {
+                    await _responseReady.WaitAsync(linked.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                    // Separates the 3000 ms command timeout from cancellation by the caller.
+                    return timeout.IsCancellationRequested
+                        ? CommandResult.Timeout()
+                        : CommandResult.Fail(0, "Cancelled");
+                }
+
+                var payload = _responsePayload;
+                if (payload is null || payload.Length == 0)
+                    return CommandResult.Fail(0, "Empty response");
+
+                // Only a first payload byte of 0x51 counts as success. Any other first byte becomes
+                // the failure code.
+                return payload[0] == 0x51
+                    ? CommandResult.Ok(payload)
+                    : CommandResult.Fail(payload[0], $"Device returned 0x{payload[0]:X2}");
+            }
+            finally { _commandGate.Release(); }
         }
 
         /// <summary>
@@ -560,10 +570,13 @@ namespace VelteVan.Core.BLE
         private void OnDeviceConnectionStatusChanged(BluetoothLEDevice sender, object _)
         {
             // Acts only from Connected, so a link drop during Connecting or Disconnecting does not
-            // change state here. The device and characteristic stay assigned.
+            // change state here. The loop, device and characteristic are released, so a later
+            // ConnectAsync starts from a clean link.
             if (sender.ConnectionStatus == BluetoothConnectionStatus.Disconnected && IsConnected)
             {
                 _diagnosticsRunning = false;
+                _diagnosticsPaused = false;
+                ReleaseLink();
                 _parser.Reset();
                 while (_bleQueue.TryDequeue(out var _)) {}
                 SetState(BleConnectionState.Disconnected);
@@ -578,8 +591,28 @@ namespace VelteVan.Core.BLE
 
         private bool Fail(string reason)
         {
+            ReleaseLink();
             SetState(BleConnectionState.Disconnected);
             return false;
+        }
+
+        /// <summary>
+        /// Stops the loop and drops the handlers, service and device of a link that went down or
+        /// never came up.
+        /// </summary>
+        private void ReleaseLink()
+        {
+            StopProcessingLoop();
+            if (_nusChar is not null) _nusChar.ValueChanged -= OnCharValueChanged;
+            _nusChar = null;
+            _nusService?.Dispose();
+            _nusService = null;
+            if (_device is not null)
+            {
+                _device.ConnectionStatusChanged -= OnDeviceConnectionStatusChanged;
+                _device.Dispose();
+                _device = null;
+            }
         }
 
         /// <summary>
@@ -589,8 +622,8 @@ namespace VelteVan.Core.BLE
         {
             if (_seqNum == byte.MaxValue)
             {
-                _seqNum = 1;
-                return _seqNum;
+                _seqNum = 2;
+                return 1;
             }
             return _seqNum++;
         }

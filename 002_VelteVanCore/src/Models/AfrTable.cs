@@ -199,9 +199,10 @@ public sealed record AfrTable
     /// <summary>
     /// Returns a copy with one cell's value changed and display AFR rounded to 0.1.
     /// Stored byte may have tiny floating point error; rider sees clean values in viewer.
+    /// Limits not given default to the table's own MinAfrDisplay and MaxAfrDisplay.
     /// </summary>
     public AfrTable WithCellAdjusted(int row, int col, double deltaAfr,
-        double minAfr = 0, double maxAfr = 15.0)
+        double? minAfr = null, double? maxAfr = null)
     {
         // Cloned so the original record's Data stays untouched.
         var modified = (byte[])Data.Clone();
@@ -210,7 +211,7 @@ public sealed record AfrTable
         double current = GetCell(row, col);
         // Math.Clamp throws if minAfr exceeds maxAfr. The range must fit the encoding: 0 to 25.5
         // unsigned, −12.8 to 12.7 signed; the unchecked casts below wrap outside it.
-        double clamped = Math.Clamp(current + deltaAfr, minAfr, maxAfr);
+        double clamped = Math.Clamp(current + deltaAfr, minAfr ?? MinAfrDisplay, maxAfr ?? MaxAfrDisplay);
 
         // Rounds to the 0.1 AFR step the byte can hold, e.g. 14.73 → 14.7.
         double displayValue = Math.Round(clamped, 1, MidpointRounding.AwayFromZero);

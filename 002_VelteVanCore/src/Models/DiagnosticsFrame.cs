@@ -192,7 +192,8 @@ public sealed class DiagnosticsFrame
         $"{Baro_kPa}," +
         $"{VBAT_deciV}," +
         $"{FuelPulseWidth1}," +
-        $"{FuelEndAngle}," +
+        $"{FuelStartAngle1_Deg}," +
+        $"{FuelStartAngle2_Deg}," +
         $"{SparkAngle1}," +
         $"{SparkAngle2}," +
         $"{CrankSyncLostCounter}," +

@@ -91,7 +91,7 @@ public sealed record MemoryLayout
             Secondary_Load_Conversion = R(0x0390, Len2DTable),
             Fuel_PulseWidth_Adjust1   = R(0x048C, Len2DTable),
             Spark_Angle_Adjust1       = R(0x0588, Len2DTable),
-            AFR_Target1_SubTable      = R(0x02AC, LenSubTable),
+            AFR_Target1_SubTable      = R(0x0474, LenSubTable),
             Fuel_PulseWidth_Adjust1_SubTable = R(0x0570, LenSubTable),
             Spark_Angle_Adjust1_SubTable     = R(0x066C, LenSubTable),
             MiscCore       = R(0x0834, LenMiscCore),

@@ -26,9 +26,9 @@ public sealed record SubTable
 
     /// <summary>
     /// Row-major with 6 cells per row, so row 2, col 3 is byte 15. The byte is read as signed, so
-    /// 240 reads as -16.
+    /// 240 reads as -16. A cell past shorter data-only Data reads as 0.
     /// </summary>
-    public int GetCell(int row, int col) => (sbyte)Data[row * 6 + col];
+    public int GetCell(int row, int col) => row * 6 + col < Data.Length ? (sbyte)Data[row * 6 + col] : 0;
 
     /// <summary>RPM raw value × 100 gives actual RPM (firmware convention).</summary>
     public int GetRpmLo(int col) => RpmAxis[col * 2] * 100;
@@ -84,9 +84,9 @@ public sealed record SubTable
     public byte[] ToFullPayload()
     {
         // No header here, unlike the input FromPayload reads. Data is at 0, load at 24 and rpm at
-        // 28.
+        // 28. Data shorter than 24 bytes leaves the remaining cells zero.
         var b = new byte[TotalBytes];
-        Buffer.BlockCopy(Data, 0, b, 0, DataBytes);
+        Buffer.BlockCopy(Data, 0, b, 0, Math.Min(Data.Length, DataBytes));
         Buffer.BlockCopy(LoadAxis, 0, b, DataBytes, LoadBytes);
         Buffer.BlockCopy(RpmAxis, 0, b, DataBytes + LoadBytes, RpmBytes);
         return b;
