@@ -186,11 +186,8 @@ namespace VelteVan.Core.BLE
             if (_diagnosticsRunning)
                 await StopDiagnosticsAsync();
 
-            StopProcessingLoop();
-
             if (_nusChar is not null)
             {
-                _nusChar.ValueChanged -= OnCharValueChanged;
                 try
                 {
                     await _nusChar.WriteClientCharacteristicConfigurationDescriptorAsync(
@@ -199,16 +196,7 @@ namespace VelteVan.Core.BLE
                 catch {}
             }
 
-            _nusChar = null;
-            _nusService?.Dispose();
-            _nusService = null;
-
-            if (_device is not null)
-            {
-                _device.ConnectionStatusChanged -= OnDeviceConnectionStatusChanged;
-                _device.Dispose();
-                _device = null;
-            }
+            ReleaseLink();
 
             SetState(BleConnectionState.Disconnected);
         }
@@ -597,8 +585,8 @@ namespace VelteVan.Core.BLE
         }
 
         /// <summary>
-        /// Stops the loop and drops the handlers, service and device of a link that went down or
-        /// never came up.
+        /// Stops the loop and drops the handlers, service and device of a link that was closed,
+        /// went down or never came up.
         /// </summary>
         private void ReleaseLink()
         {
