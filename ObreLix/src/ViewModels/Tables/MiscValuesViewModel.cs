@@ -1,186 +1,214 @@
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using VelteVan.Core.BLE;
 using VelteVan.Core.Models;
+using ObreLix.Services;
 
 namespace ObreLix.ViewModels.Tables;
 
 /// <summary>
-/// One editable flag bit / enum / number, bound to its parent byte. Writing a
-/// sub-field mutates only its bits in the shared byte (so other bits carried by
-/// the same byte aren't clobbered) and then re-syncs the whole appearance.
+/// Misc values workspace: groups the five misc byte blocks into sections so each
+/// section card can show its own bit flags next to its fields.
 /// </summary>
-public partial class MiscBitEditorViewModel : ObservableObject
+public partial class MiscValuesViewModel : ObservableObject, IDisposable
 {
-    private readonly MiscFieldViewModel _owner;
-    private readonly int                _shift;
-    private bool                        _suppress;
+    private readonly IBleService _ble;
+    private readonly ISessionService _session;
+    private MiscValues _misc;
 
-    [ObservableProperty] private bool _isChecked;
-    [ObservableProperty] private int  _selectedIndex;
-    [ObservableProperty] private int  _number;
+    public ObservableCollection<MiscBlockGroupViewModel> Groups { get; } = [];
 
-    public MiscBitField Field   { get; }
-    public string       Label   => Field.Label;
-    public bool         IsFlag  => Field.Kind == MiscEditorKind.Flag;
-    public bool         IsEnum  => Field.Kind == MiscEditorKind.Enum;
-    public bool         IsNumber => Field.Kind == MiscEditorKind.Number;
-    public string[]     Options => Field.Options;      // Enum
-    /// <summary>
-    /// This assumes a contiguous mask. For example, mask 0x30 gives shift 4 and Max 3.
-    /// </summary>
-    public int          Max     => Field.Mask >> _shift; // Number
-    public int          BitIndex => _shift;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasSelection))]
+    private MiscSectionViewModel _selectedSection;
+    public bool HasSelection => SelectedSection is not null;
 
-    public MiscBitEditorViewModel(MiscFieldViewModel owner, MiscBitField field)
+    [ObservableProperty] private string _statusMessage = string.Empty;
+    [ObservableProperty] private bool _isReading;
+    [ObservableProperty] private bool _isWriting;
+
+    public MiscValuesViewModel(IBleService ble, ISessionService session)
     {
-        _owner = owner;
-        Field  = field;
-        _shift = Shift(field.Mask);
-        RefreshFromByte();
+        _ble = ble;
+        _session = session;
     }
 
-    /// <summary>
-    /// Bits outside the mask survive, and raw bits wider than the field are cut off. For example,
-    /// byte 0xFF, mask 0x30 and raw 1 give 0xDF.
-    /// </summary>
-    private void Write(int raw)
+    [RelayCommand]
+    public void SelectSection(MiscSectionViewModel section)
     {
-        byte b = _owner.ByteValue;
-        b = (byte)((b & ~Field.Mask) | ((raw << _shift) & Field.Mask));
-        _owner.ByteValue = b;
-        _owner.OnBitChanged(this);
+        // Clear the old card's flag first so only one section is ever marked selected.
+        if (SelectedSection is not null) SelectedSection.IsSelected = false;
+        SelectedSection = section;
+        section.IsSelected = true;
     }
 
-    public void RefreshFromByte()
+    public Task InitializeAllAsync(IProgress<string>? progress = null) => ReadAllAsync(progress);
+
+    [RelayCommand]
+    public Task ReadAsync() => ReadAllAsync(null);
+
+    private async Task ReadAllAsync(IProgress<string>? progress)
     {
-        // Setting the properties fires their change handlers; the flag stops them writing back
-        // into the byte and re-entering OnBitChanged.
-        _suppress = true;
-        int raw = (_owner.ByteValue & Field.Mask) >> _shift;
-        if (IsFlag)  IsChecked    = raw != 0;
-        else if (IsEnum) SelectedIndex = raw;
-        else             Number    = raw;
-        _suppress = false;
+        // Without an active session and layout nothing is read and the status message is left
+        // unchanged.
+        if (!_session.IsActive || _session.Layout is null) return;
+        var layout = _session.Layout;
+
+        IsReading    = true;
+        StatusMessage = "Reading misc values…";
+        try
+        {
+            progress?.Report("Reading misc core…");
+            var core = await _ble.ReadMiscAsync(layout.MiscCore.Address, layout.MiscCore.Length);
+            // A failed core read aborts before any other block is read, so the previous values
+            // stay in place.
+            if (!core.Success) { StatusMessage = "Misc read failed: " + core.ErrorMessage; return; }
+
+            // Read each additional block only if it is available — never synthesize zeros.
+            var lf  = await ReadBlock(layout.MiscLaunchFuel,   progress, "launch fuel");
+            var lf2 = await ReadBlock(layout.MiscLaunchFuel2,  progress, "launch fuel 2");
+            var ao  = await ReadBlock(layout.MiscAuxOut,       progress, "aux out");
+            var ext = await ReadBlock(layout.MiscExtended,     progress, "extended");
+
+            // Blocks that are unavailable or failed to read are passed as null.
+            _misc = MiscValues.FromPayloads(core.Payload, lf, lf2, ao, ext);
+            RebuildSections();
+            StatusMessage = "Misc read OK";
+        }
+        catch (Exception ex) { StatusMessage = "Error: " + ex.Message; }
+        finally { IsReading = false; }
     }
 
-    /// <summary>
-    /// Counts the mask's trailing zero bits, so 0x30 gives 4. A zero mask returns 0 so the loop
-    /// can't run forever.
-    /// </summary>
-    private static int Shift(int mask)
+    private async Task<byte[]?> ReadBlock(MemoryRegion region, IProgress<string>? progress, string name)
     {
-        if (mask == 0) return 0;
-        int s = 0;
-        while ((mask & 1) == 0) { mask >>= 1; s++; }
-        return s;
+        // An unavailable region and a failed read both return null, so neither stops the remaining
+        // reads.
+        if (!region.IsAvailable) return null;
+        progress?.Report($"Reading misc {name}…");
+        var result = await _ble.ReadMiscAsync(region.Address, region.Length);
+        return result.Success ? result.Payload : null;
     }
 
-    partial void OnIsCheckedChanged(bool value)     { if (!_suppress) Write(value ? 1 : 0); }
-    /// <summary>
-    /// A negative index, such as no selection, never reaches the byte.
-    /// </summary>
-    partial void OnSelectedIndexChanged(int value)  { if (!_suppress && value >= 0) Write(value); }
-    /// <summary>
-    /// Out-of-range numbers are clamped to the field's range before they are written.
-    /// </summary>
-    partial void OnNumberChanged(int value)         { if (!_suppress) Write(Math.Clamp(value, 0, Max)); }
-}
-
-/// <summary>One byte's spinbox + its bit sub-editors, expandable.</summary>
-public partial class MiscFieldViewModel : ObservableObject
-{
-    /// <summary>
-    /// The fields edit this shared block in place.
-    /// </summary>
-    private readonly byte[] _block;
-    [ObservableProperty] private bool _isExpanded;
-    [ObservableProperty] private int  _value;
-    private bool _syncing;
-
-    public MiscField Def  { get; }
-    public MiscByteSpec? Spec { get; }
-    public string Label  => Def.Label;
-    public int    Index  => Def.Index;
-    public bool   HasSpec => Spec is not null;
-
-    public ObservableCollection<MiscBitEditorViewModel> Bits { get; } = new();
-
-    public MiscFieldViewModel(MiscField def, byte[] block, MiscByteSpec? spec = null)
+    [RelayCommand]
+    public async Task WriteAsync()
     {
-        Def = def; _block = block; Spec = spec;
-        // The backing field is set directly so the change handler doesn't write into the block
-        // during construction. An index past the block reads as 0.
-        _value = def.Index < block.Length ? block[def.Index] : 0;
-        if (spec is not null)
-            foreach (var f in spec.Fields) Bits.Add(new MiscBitEditorViewModel(this, f));
+        // Nothing is written until a read has produced values.
+        if (_misc is null || _session.Layout is null) return;
+        var layout = _session.Layout;
+        IsWriting     = true;
+        StatusMessage = "Writing misc values…";
+        try
+        {
+            // Blocks go out in a fixed order and stop at the first failure; blocks already written
+            // stay on the unit.
+            if (!await WriteBlock(layout.MiscCore,        _misc.Core        )) return;
+            if (!await WriteBlock(layout.MiscLaunchFuel,  _misc.LaunchFuel  )) return;
+            if (!await WriteBlock(layout.MiscLaunchFuel2, _misc.LaunchFuel2 )) return;
+            if (!await WriteBlock(layout.MiscAuxOut,      _misc.AuxOut      )) return;
+            if (!await WriteBlock(layout.MiscExtended,    _misc.Extended    )) return;
+            // Written values are not permanent until a flash write.
+            StatusMessage = "Misc write OK — click Flash to make permanent";
+        }
+        catch (Exception ex) { StatusMessage = "Error: " + ex.Message; }
+        finally { IsWriting = false; }
     }
 
-    public byte ByteValue
+    private async Task<bool> WriteBlock(MemoryRegion region, byte[] data)
     {
-        get => Def.Index < _block.Length ? _block[Def.Index] : (byte)0;
-        set { if (Def.Index < _block.Length) _block[Def.Index] = value; }
+        // Unavailable regions and empty arrays count as success so the remaining blocks are still
+        // written.
+        if (!region.IsAvailable || data.Length == 0) return true;
+        var w = await _ble.WriteMiscAsync(region.Address, data);
+        if (!w.Success) { StatusMessage = "Misc write failed: " + w.ErrorMessage; return false; }
+        return true;
     }
 
-    /// <summary>A sub-field changed: apply mutual-exclusion + linked rules to the
-    /// byte, then refresh every control and the spinbox from it.</summary>
-    public void OnBitChanged(MiscBitEditorViewModel src)
+    [RelayCommand]
+    private async Task FlashAsync()
     {
-        // When both bits of a pair are set, the one not just edited is cleared, so the latest edit
-        // wins.
-        if (Spec?.MutualExclusive is { } mx)
-            foreach (var (a, b) in mx)
-                if (BitSet(a) && BitSet(b)) SetBit(src.BitIndex == a ? b : a, false);
+        // Flashing reuses the writing flag, so the view treats it like a write.
+        IsWriting     = true;
+        StatusMessage = "Flashing to ECU…";
+        try
+        {
+            var fr = await _ble.FlashWriteAsync();
+            StatusMessage = fr.Success ? "Flash OK — settings saved to ECU"
+                                       : "Flash failed: " + fr.ErrorMessage;
+        }
+        catch (Exception ex) { StatusMessage = "Error: " + ex.Message; }
+        finally { IsWriting = false; }
+    }
 
-        if (Spec?.Linked is { } lk)
-            foreach (var (a, b) in lk)
+    private void RebuildSections()
+    {
+        Groups.Clear();
+        // Old sections are discarded, so the selection must not point at one of them.
+        SelectedSection = null;
+        if (_misc is null) return;
+
+        var groupByBlock   = new System.Collections.Generic.Dictionary<MiscBlock, MiscBlockGroupViewModel>();
+        var sectionBySlot  = new System.Collections.Generic.Dictionary<(MiscBlock, string), MiscSectionViewModel>();
+
+        // Groups and sections appear in the registry order in which they are first met.
+        foreach (var field in MiscFieldRegistry.All)
+        {
+            var arr = BlockArray(field.Block);
+            // Fields past the end of their block are dropped; a block with no bytes gets no group
+            // at all.
+            if (field.Index >= arr.Length) continue;
+
+            if (!groupByBlock.TryGetValue(field.Block, out var group))
             {
-                // The edited bit's state is copied to its partner; edits to other bits leave
-                // linked pairs alone.
-                if (src.BitIndex == a)      SetBit(b, BitSet(a));
-                else if (src.BitIndex == b) SetBit(a, BitSet(b));
+                group = new MiscBlockGroupViewModel { Label = BlockDisplay(field.Block) };
+                groupByBlock[field.Block] = group;
+                Groups.Add(group);
             }
 
-        foreach (var b in Bits) b.RefreshFromByte();
-        // This keeps OnValueChanged from refreshing the bits again when they have just been
-        // refreshed.
-        _syncing = true; Value = ByteValue; _syncing = false;
+            // Keyed by block and name, so the same section name in two blocks gives two separate
+            // cards.
+            var slot = (field.Block, field.Section);
+            if (!sectionBySlot.TryGetValue(slot, out var section))
+            {
+                section = new MiscSectionViewModel { Label = field.Section };
+                sectionBySlot[slot] = section;
+                group.Sections.Add(section);
+            }
+
+            // Byte semantics live in Core; the ViewModel only looks them up.
+            var spec = MiscBitSpecRegistry.Find(field.Block, field.Label);
+            // The field gets the block array itself, the same array WriteAsync later sends.
+            section.Fields.Add(new MiscFieldViewModel(field, arr, spec));
+        }
+
+        // If no field fitted any block, nothing is selected.
+        if (Groups.SelectMany(g => g.Sections).FirstOrDefault() is { } first) SelectSection(first);
     }
 
-    public void RefreshBits() { foreach (var b in Bits) b.RefreshFromByte(); }
-
-    private bool BitSet(int i) => (ByteValue & (1 << i)) != 0;
-    private void SetBit(int i, bool on)
+    /// <summary>
+    /// An unknown block maps to an empty array, so every field in it is skipped.
+    /// </summary>
+    private byte[] BlockArray(MiscBlock b) => b switch
     {
-        byte b = ByteValue;
-        ByteValue = (byte)(on ? b | (1 << i) : b & ~(1 << i));
-    }
+        MiscBlock.Core        => _misc.Core,
+        MiscBlock.LaunchFuel  => _misc.LaunchFuel,
+        MiscBlock.LaunchFuel2 => _misc.LaunchFuel2,
+        MiscBlock.AuxOut      => _misc.AuxOut,
+        MiscBlock.Extended    => _misc.Extended,
+        _                     => Array.Empty<byte>(),
+    };
 
-    partial void OnValueChanged(int value)
+    private static string BlockDisplay(MiscBlock b) => b switch
     {
-        int clamped = Math.Clamp(value, 0, 0xFF);
-        // For example, 300 becomes 255. The reassignment re-runs this handler, so returning avoids
-        // a second write.
-        if (clamped != value) { Value = clamped; return; }   // re-fires with clamped
-        ByteValue = (byte)clamped;
-        if (!_syncing) RefreshBits();
-    }
-}
+        MiscBlock.Core        => "Core",
+        MiscBlock.LaunchFuel  => "Launch Fuel",
+        MiscBlock.LaunchFuel2 => "Launch Fuel 2",
+        MiscBlock.AuxOut      => "Aux Out",
+        MiscBlock.Extended    => "Extended",
+        _                     => b.ToString(),
+    };
 
-/// <summary>A header-labelled column of byte fields.</summary>
-public partial class MiscSectionViewModel : ObservableObject
-{
-    [ObservableProperty] private bool _isSelected;
-
-    public string Label { get; init; } = string.Empty;
-    public List<MiscFieldViewModel> Fields { get; } = new();
-}
-
-/// <summary>A collapsible block group.</summary>
-public partial class MiscBlockGroupViewModel : ObservableObject
-{
-    public string Label { get; init; } = string.Empty;
-    [ObservableProperty] private bool _isExpanded = true;
-    public List<MiscSectionViewModel> Sections { get; } = new();
+    public void Dispose() { }
 }
