@@ -12,7 +12,6 @@ using System.Diagnostics;
 using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Reactive.Subjects;
-using System.Numerics;
 using System.Reactive.Linq;
 using VelteVan.Core.Models;
 using VelteVan.Core.Protocol;
@@ -216,16 +215,16 @@ namespace VelteVan.Core.BLE
 
         public async Task<CommandResult> UnlockAsync(string password, CancellationToken ct = default)
         {
-            // Falls back to 0x30 when ReadEcuInfoAsync has not resolved a generation.
-            var payload = BuildUnlockPayload(_genConfig?.UnlockCmd ?? 0x30, password, false);
-            var frame = PacketBuilder.Build(0x02, NextSeq(), payload);
+            // Falls back to APP_UNLOCK when ReadEcuInfoAsync has not resolved a generation.
+            var payload = BuildUnlockPayload(_genConfig?.UnlockCmd ?? Commands.APP_UNLOCK, password, false);
+            var frame = PacketBuilder.Build(Commands.TL_NONPOSTED, NextSeq(), payload);
             return await SendAndWaitAsync(frame, ct);
         }
 
         public async Task<CommandResult> UnlockTunerAsync(string password, CancellationToken ct = default)
         {
-            var payload = BuildUnlockPayload(0x60, password, false);
-            var frame = PacketBuilder.Build(0x02, NextSeq(), payload);
+            var payload = BuildUnlockPayload(Commands.APP_UNLOCK_TUNER, password, false);
+            var frame = PacketBuilder.Build(Commands.TL_NONPOSTED, NextSeq(), payload);
             return await SendAndWaitAsync(frame, ct);
         }
 
@@ -233,8 +232,8 @@ namespace VelteVan.Core.BLE
             bool userTable = false, CancellationToken ct = default)
         {
             byte cmd = userTable
-                ? (_genConfig?.ReadCmd2DUser ?? 0x45)
-                : (_genConfig?.ReadCmd2D ?? 0x41);
+                ? (_genConfig?.ReadCmd2DUser ?? Commands.APP_MEMRD_2D_USER)
+                : (_genConfig?.ReadCmd2D ?? Commands.APP_MEMRD_2D);
             return await ReadTableAsync(cmd, address, lengthBytes, ct);
         }
 
@@ -242,29 +241,29 @@ namespace VelteVan.Core.BLE
             bool userTable = false, CancellationToken ct = default)
         {
             byte cmd = userTable
-                ? (_genConfig?.WriteCmd2DUser ?? 0x4D)
-                : (_genConfig?.WriteCmd2D ?? 0x49);
+                ? (_genConfig?.WriteCmd2DUser ?? Commands.APP_MEMWR_2D_USER)
+                : (_genConfig?.WriteCmd2D ?? Commands.APP_MEMWR_2D);
             return await WriteTableAsync(cmd, address, data, ct);
         }
 
         public async Task<CommandResult> ReadTable1DAsync(ushort address, byte lengthBytes,
             CancellationToken ct = default)
         {
-            byte cmd = _genConfig?.ReadCmd1D ?? 0x43;
+            byte cmd = _genConfig?.ReadCmd1D ?? Commands.APP_MEMRD_1D;
             return await ReadTableAsync(cmd, address, lengthBytes, ct);
         }
 
         public async Task<CommandResult> WriteTable1DAsync(ushort address, byte[] data,
             CancellationToken ct = default)
         {
-            byte cmd = _genConfig?.WriteCmd1D ?? 0x4B;
+            byte cmd = _genConfig?.WriteCmd1D ?? Commands.APP_MEMWR_1D;
             return await WriteTableAsync(cmd, address, data, ct);
         }
 
         public async Task<CommandResult> ReadSubTableAsync(ushort address,
             CancellationToken ct = default)
         {
-            byte cmd = _genConfig?.ReadCmdSubT ?? 0x42;
+            byte cmd = _genConfig?.ReadCmdSubT ?? Commands.APP_MEMRD_SUBT;
             // Sub-tables are always read as 40 bytes.
             return await ReadTableAsync(cmd, address, 40, ct);
         }
@@ -272,21 +271,21 @@ namespace VelteVan.Core.BLE
         public async Task<CommandResult> WriteSubTableAsync(ushort address, byte[] data,
             CancellationToken ct = default)
         {
-            byte cmd = _genConfig?.WriteCmdSubT ?? 0x4A;
+            byte cmd = _genConfig?.WriteCmdSubT ?? Commands.APP_MEMWR_SUBT;
             return await WriteTableAsync(cmd, address, data, ct);
         }
 
         public async Task<CommandResult> ReadMiscAsync(ushort address, byte lengthBytes,
             CancellationToken ct = default)
         {
-            byte cmd = _genConfig?.ReadCmdMisc ?? 0x44;
+            byte cmd = _genConfig?.ReadCmdMisc ?? Commands.APP_MEMRD_MISC;
             return await ReadTableAsync(cmd, address, lengthBytes, ct);
         }
 
         public async Task<CommandResult> WriteMiscAsync(ushort address, byte[] data,
             CancellationToken ct = default)
         {
-            byte cmd = _genConfig?.WriteCmdMisc ?? 0x4C;
+            byte cmd = _genConfig?.WriteCmdMisc ?? Commands.APP_MEMWR_MISC;
             return await WriteTableAsync(cmd, address, data, ct);
         }
 
@@ -298,7 +297,7 @@ namespace VelteVan.Core.BLE
             // Address 0x1234 therefore goes out as 0x34, 0x12.
             byte[] addrBytes = BitConverter.GetBytes(address);
             var payload = new[] { cmd, lengthBytes, addrBytes[0], addrBytes[1] };
-            var frame   = PacketBuilder.Build(0x02, NextSeq(), payload);
+            var frame   = PacketBuilder.Build(Commands.TL_NONPOSTED, NextSeq(), payload);
 
             // The parser and queue are cleared before sending, so only bytes that arrive after
             // this request are parsed into the reply.
@@ -324,7 +323,7 @@ namespace VelteVan.Core.BLE
             payload[3] = addrBytes[1];
             data.CopyTo(payload, 4);
 
-            var frame = PacketBuilder.Build(0x02, NextSeq(), payload);
+            var frame = PacketBuilder.Build(Commands.TL_NONPOSTED, NextSeq(), payload);
             var result = await SendAndWaitAsync(frame, ct);
             await RestartDiagnosticsIfStoppedAsync(ct);
             return result;
@@ -336,8 +335,8 @@ namespace VelteVan.Core.BLE
             var now = DateTime.Now;
             // Carries the local day, month and two-digit year (Year % 100) after four fixed
             // command bytes.
-            byte[] payload = [0x36, 0x46, 0x53, 0x52, (byte)now.Day, (byte)now.Month, (byte)(now.Year % 100), 0x00];
-            var frame = PacketBuilder.Build(0x02, NextSeq(), payload);
+            byte[] payload = [Commands.APP_FLASH_WR, 0x46, 0x53, 0x52, (byte)now.Day, (byte)now.Month, (byte)(now.Year % 100), 0x00];
+            var frame = PacketBuilder.Build(Commands.TL_NONPOSTED, NextSeq(), payload);
             var result = await SendAndWaitAsync(frame, ct);
             await RestartDiagnosticsIfStoppedAsync(ct);
             return result;
@@ -450,9 +449,9 @@ namespace VelteVan.Core.BLE
                 if (payload is null || payload.Length == 0)
                     return CommandResult.Fail(0, "Empty response");
 
-                // Only a first payload byte of 0x51 counts as success. Any other first byte becomes
+                // Only a first payload byte of APP_CMD_SUCCESS counts as success. Any other first byte becomes
                 // the failure code.
-                return payload[0] == 0x51
+                return payload[0] == Commands.APP_CMD_SUCCESS
                     ? CommandResult.Ok(payload)
                     : CommandResult.Fail(payload[0], $"Device returned 0x{payload[0]:X2}");
             }
@@ -521,12 +520,12 @@ namespace VelteVan.Core.BLE
         }
 
         /// <summary>
-        /// Packets with TlResponse 0x70 are diagnostic frames and never reach the command response
+        /// Packets with TlResponse APP_MONITORING are diagnostic frames and never reach the command response
         /// slot. Every other packet overwrites the slot and wakes the waiting SendAndWaitAsync.
         /// </summary>
         private void OnFullPacketReceived(PacketParser.ParsedPacket packet)
         {
-            if (packet.TlResponse == 0x70)
+            if (packet.TlResponse == Commands.APP_MONITORING)
             {
                 System.Diagnostics.Debug.WriteLine($"[DIAG] Frame received, payload={packet.Payload.Length} bytes, running={_diagnosticsRunning}");
                 // The tick is refreshed even when diagnostics are stopped. This lets the silence

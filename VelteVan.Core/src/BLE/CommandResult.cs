@@ -1,3 +1,5 @@
+using VelteVan.Core.Protocol;
+
 namespace VelteVan.Core.BLE;
 public sealed record CommandResult(
     bool    Success,
@@ -6,11 +8,11 @@ public sealed record CommandResult(
     string? ErrorMessage = null)
 {
     /// <summary>
-    /// Success always carries code 81; failures and timeouts carry an empty payload, and timeouts
+    /// Success always carries APP_CMD_SUCCESS (81); failures and timeouts carry an empty payload, and timeouts
     /// use code 0.
     /// </summary>
     public static CommandResult Ok(byte[] payload)
-        => new(true, 81, payload);
+        => new(true, Commands.APP_CMD_SUCCESS, payload);
 
     public static CommandResult Fail(byte responseCode, string message)
         => new(false, responseCode, [], message);

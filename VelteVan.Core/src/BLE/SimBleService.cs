@@ -105,8 +105,7 @@ public sealed class SimBleService : IBleService
 		var full = Canonical2D();
 		if (lengthBytes == 127)
 			return OkFramed(Slice(full, 0, 128), Commands.APP_MEMRD_2D);
-		var remain = 100;
-		return OkFramed(Slice(full, 128, remain), Commands.APP_MEMRD_2D);
+		return OkFramed(Slice(full, 128, 100), Commands.APP_MEMRD_2D);
 	}
 
 	public Task<CommandResult> WriteTable2DAsync(ushort address, byte[] data, bool userTable = false, CancellationToken ct = default)

@@ -124,7 +124,7 @@ public sealed record AfrTable
         // cut.
         var payload = new byte[TotalPayloadBytes];
         Buffer.BlockCopy(Data, 0, payload, 0, DataBytes);
-        Buffer.BlockCopy(LoadAxis, 0, payload, DataBytes, 8);
+        Buffer.BlockCopy(LoadAxis, 0, payload, DataBytes, Rows);
         Buffer.BlockCopy(RpmAxis, 0, payload, 200, Cols);
 
         // Metadata order MR, ML, Mult, Sign must match FromWirePayload and ToModifierBytes.
@@ -156,11 +156,11 @@ public sealed record AfrTable
 
         // Fresh arrays mean the returned table never shares memory with the caller's buffer.
         var data    = new byte[DataBytes];
-        var load    = new byte[8];
+        var load    = new byte[Rows];
         var rpm     = new byte[Cols];
 
         Buffer.BlockCopy(combined, 0,          data, 0, DataBytes);
-        Buffer.BlockCopy(combined, DataBytes,  load, 0, 8);
+        Buffer.BlockCopy(combined, DataBytes,  load, 0, Rows);
         Buffer.BlockCopy(combined, 200,        rpm,  0, Cols);
 
         int o = 224;

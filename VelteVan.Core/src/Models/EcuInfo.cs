@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
+using VelteVan.Core.Protocol;
 
 namespace VelteVan.Core.Models;
 
@@ -53,7 +54,7 @@ public sealed partial class EcuInfo
     {
         // The status byte is checked before any field is read. Fixed offsets up to 63 are then
         // read unconditionally, so a buffer shorter than 64 bytes throws IndexOutOfRangeException.
-        if (buf[0] != 0x51)
+        if (buf[0] != Commands.APP_CMD_SUCCESS)
             throw new InvalidOperationException($"Expected APP_CMD_SUCCESS (0x51), got 0x{buf[0]:X2}");
 
         // Sixteen bytes starting at offset 4, with trailing NULs trimmed. Encoding.ASCII turns
@@ -76,60 +77,48 @@ public sealed partial class EcuInfo
 
         const int appBase = 56;
 
-        byte fw = buf[appBase];
-        byte hw = buf[appBase + 1];
-        byte bm = buf[appBase + 2];
-        byte mm = buf[appBase + 3];
-        byte rmax = buf[appBase + 4];
-        byte dsb = buf[appBase + 5];
-        byte immo = buf[appBase + 6];
-        byte fut = buf[appBase + 7];
-
-        byte fuv = 0;
-        byte rx = 0;
-        byte fsv = 0;
-        byte bt = 0;
-        byte bc = 0;
+        byte upgradeFuture2 = 0;
+        byte fwVersion2 = 0;
+        byte fwSubVersion2 = 0;
+        byte tableVersion = 0;
+        byte hwComponentVersion = 0;
         // These five bytes are filled only when index 68 exists. Otherwise they stay 0, which
         // cannot be told apart from a real 0.
         if (buf.Length > 68)
         {
-            fuv = buf[appBase + 8];
-            rx = buf[appBase + 9];
-            fsv = buf[appBase + 10];
-            bt = buf[appBase + 11];
-            bc = buf[appBase + 12];
+            upgradeFuture2 = buf[appBase + 8];
+            fwVersion2 = buf[appBase + 9];
+            fwSubVersion2 = buf[appBase + 10];
+            tableVersion = buf[appBase + 11];
+            hwComponentVersion = buf[appBase + 12];
         }
 
-        // Both are counted from the end, so they follow the actual payload length rather than a
-        // fixed offset.
-        byte aiv = buf[^1];   // last byte
-        byte pwd = buf[^5];   // 4 before last
-
+        // AppInfoVersion and PwdResetCount are counted from the end, so they follow the actual
+        // payload length rather than a fixed offset.
         return new EcuInfo
         {
             Username = username,
             UniqueId = uid32,
-            FwVersion = fw,
-            HwVersion = hw,
-            FwVersion2 = rx,
-            FwSubVersion2 = fsv,
-            TableVersion = bt,
-            HwComponentVersion = bc,
-            AppInfoVersion = aiv,
-            BikeManufacturer = bm,
-            BikeModel = mm,
+            FwVersion = buf[appBase],
+            HwVersion = buf[appBase + 1],
+            FwVersion2 = fwVersion2,
+            FwSubVersion2 = fwSubVersion2,
+            TableVersion = tableVersion,
+            HwComponentVersion = hwComponentVersion,
+            AppInfoVersion = buf[^1],   // last byte
+            BikeManufacturer = buf[appBase + 2],
+            BikeModel = buf[appBase + 3],
             FlashWriteCount = flashWrites,
             SwitchToggleCount = switchToggles,
-            PwdResetCount = pwd,
+            PwdResetCount = buf[^5],    // 4 before last
             ProgrammingDate = programming,
             FirstUseDate = firstUse,
             FirstFlashDate = firstFlash,
-            UpgradeRpmMax = rmax,
-            UpgradeShiftAuto = dsb,
-            UpgradeLogImmo = immo,
-            UpgradeFuture12 = fut,
-            UpgradeFuture2 = fuv,
+            UpgradeRpmMax = buf[appBase + 4],
+            UpgradeShiftAuto = buf[appBase + 5],
+            UpgradeLogImmo = buf[appBase + 6],
+            UpgradeFuture12 = buf[appBase + 7],
+            UpgradeFuture2 = upgradeFuture2,
         };
 
         uint U32(int offset) =>

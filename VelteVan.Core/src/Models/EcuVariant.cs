@@ -1,5 +1,3 @@
-using VelteVan.Core.Protocol;
-
 namespace VelteVan.Core.Models;
 
 /// <summary>

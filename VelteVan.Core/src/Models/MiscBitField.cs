@@ -17,7 +17,7 @@ public sealed record MiscBitField(
 /// Specification of one packed-bit settings byte: where it lives, what its
 /// bits are, and how they relate to each other. Built once
 /// (<see cref="MiscBitSpecRegistry"/>), looked up at runtime by
-/// <see cref="MiscEditorHost"/> when rendering a bit-register row.
+/// the misc settings view model when rendering a bit-register row.
 /// </summary>
 /// <param name="Block">Which settings block this byte belongs to.</param>
 /// <param name="FieldLabel">Exact ECUMisc label matching <see cref="MiscField.Label"/>.</param>
@@ -48,7 +48,7 @@ public sealed record MiscByteSpec(
 ///
 /// Values not specified in the wiki (e.g. MAP_Lo_Ref_Volt, Crank_Trigger_Type,
 /// Trig_Skip_Init) are <b>not</b> infiltrated — they flow through
-/// <c>MiscFieldInspector</c> as plain uint rows rather than hardcoded decodes.
+/// the misc settings page as plain uint rows rather than hardcoded decodes.
 /// </summary>
 public static class MiscBitSpecRegistry
 {
@@ -79,7 +79,7 @@ public static class MiscBitSpecRegistry
     /// Registry lookup — returns the <see cref="MiscByteSpec"/> whose
     /// block+label matches, or <c>null</c> when the field has no wiki
     /// bit-note.  Those fields fall through to the plain hex-input
-    /// path inside <c>MiscFieldInspector</c>.
+    /// path on the misc settings page.
     /// </summary>
     public static MiscByteSpec? Find(MiscBlock block, string label)
     {

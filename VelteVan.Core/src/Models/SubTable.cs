@@ -28,7 +28,7 @@ public sealed record SubTable
     /// Row-major with 6 cells per row, so row 2, col 3 is byte 15. The byte is read as signed, so
     /// 240 reads as -16. A cell past shorter data-only Data reads as 0.
     /// </summary>
-    public int GetCell(int row, int col) => row * 6 + col < Data.Length ? (sbyte)Data[row * 6 + col] : 0;
+    public int GetCell(int row, int col) => row * Cols + col < Data.Length ? (sbyte)Data[row * Cols + col] : 0;
 
     /// <summary>RPM raw value × 100 gives actual RPM (firmware convention).</summary>
     public int GetRpmLo(int col) => RpmAxis[col * 2] * 100;
@@ -98,7 +98,7 @@ public sealed record SubTable
         // Data is cloned so the original record is unchanged. The axis arrays are shared with the
         // new record, not copied.
         var d = (byte[])Data.Clone();
-        int idx = row * 6 + col;
+        int idx = row * Cols + col;
         int cur = (sbyte)d[idx];
         // Clamped before the cast, so with the default limits 120 + 20 stores 127 instead of
         // wrapping.

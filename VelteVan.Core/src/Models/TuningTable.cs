@@ -10,7 +10,7 @@ public sealed record TuningTable
     /// <summary>
     /// 192 data + 8 load + 24 RPM + 4 trailer bytes = 228.
     /// </summary>
-    public const int TotalPayloadBytes = DataBytes + 8 + Cols + 4; // 228
+    public const int TotalPayloadBytes = DataBytes + Rows + Cols + 4; // 228
 
     public byte[] Data { get; init; } = new byte[DataBytes];
     public byte[] LoadAxis { get; init; } = new byte[Rows];
@@ -56,9 +56,9 @@ public sealed record TuningTable
     {
         var result = new byte[TotalPayloadBytes];
         Buffer.BlockCopy(Data, 0, result, 0, DataBytes);
-        Buffer.BlockCopy(LoadAxis, 0, result, DataBytes, 8);
-        Buffer.BlockCopy(RpmAxis, 0, result, DataBytes + 8, Cols);
-        int tail = DataBytes + 8 + Cols;
+        Buffer.BlockCopy(LoadAxis, 0, result, DataBytes, Rows);
+        Buffer.BlockCopy(RpmAxis, 0, result, DataBytes + Rows, Cols);
+        int tail = DataBytes + Rows + Cols;
         result[tail + 0] = MaxRaw;
         result[tail + 1] = MinRaw;
         result[tail + 2] = Mult;
@@ -83,8 +83,8 @@ public sealed record TuningTable
         var rpmAxis = new byte[Cols];
         Buffer.BlockCopy(combined, 0, data, 0, DataBytes);
         Buffer.BlockCopy(combined, DataBytes, loadAxis, 0, Rows);
-        Buffer.BlockCopy(combined, DataBytes + 8, rpmAxis, 0, Cols);
-        int tail = DataBytes + 8 + Cols;
+        Buffer.BlockCopy(combined, DataBytes + Rows, rpmAxis, 0, Cols);
+        int tail = DataBytes + Rows + Cols;
         return new TuningTable
         {
             Data = data,

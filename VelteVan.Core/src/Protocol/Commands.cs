@@ -1,5 +1,3 @@
-using VelteVan.Core.BLE;
-
 namespace VelteVan.Core.Protocol;
 
 /// <summary>

@@ -73,19 +73,19 @@ public sealed class GenerationConfig
     {
         GenerationType.Gen1 => new GenerationConfig
         {
-            ReadCmd1D      = 0x32, // '2'
-            ReadCmd2D      = 0x32, // '2'
-            ReadCmd2DUser  = 0x32, // '2'
-            ReadCmdSubT    = 0x32, // '2'
-            ReadCmdMisc    = 0x32, // '2'
+            ReadCmd1D      = Commands.APP_MEMRD_SEQ,
+            ReadCmd2D      = Commands.APP_MEMRD_SEQ,
+            ReadCmd2DUser  = Commands.APP_MEMRD_SEQ,
+            ReadCmdSubT    = Commands.APP_MEMRD_SEQ,
+            ReadCmdMisc    = Commands.APP_MEMRD_SEQ,
 
-            WriteCmd1D     = 0x34, // '4'
-            WriteCmd2D     = 0x34, // '4'
-            WriteCmd2DUser = 0x34, // '4'
-            WriteCmdSubT   = 0x34, // '4'
-            WriteCmdMisc   = 0x34, // '4'
+            WriteCmd1D     = Commands.APP_MEMWR_SEQ,
+            WriteCmd2D     = Commands.APP_MEMWR_SEQ,
+            WriteCmd2DUser = Commands.APP_MEMWR_SEQ,
+            WriteCmdSubT   = Commands.APP_MEMWR_SEQ,
+            WriteCmdMisc   = Commands.APP_MEMWR_SEQ,
 
-            UnlockCmd = 0x30,      // '0'
+            UnlockCmd = Commands.APP_UNLOCK,
 
             RpmLimitAddr         = 2112,
             ShiftRpmLimitAddr    = 2208,
@@ -99,19 +99,19 @@ public sealed class GenerationConfig
         },
         GenerationType.Gen2 => new GenerationConfig
         {
-            ReadCmd1D      = 0x43, // 'C'
-            ReadCmd2D      = 0x41, // 'A'
-            ReadCmd2DUser  = 0x41, // 'A'
-            ReadCmdSubT    = 0x42, // 'B'
-            ReadCmdMisc    = 0x44, // 'D'
+            ReadCmd1D      = Commands.APP_MEMRD_1D,
+            ReadCmd2D      = Commands.APP_MEMRD_2D,
+            ReadCmd2DUser  = Commands.APP_MEMRD_2D,
+            ReadCmdSubT    = Commands.APP_MEMRD_SUBT,
+            ReadCmdMisc    = Commands.APP_MEMRD_MISC,
 
-            WriteCmd1D     = 0x4B, // 'K'
-            WriteCmd2D     = 0x49, // 'I'
-            WriteCmd2DUser = 0x49, // 'I'
-            WriteCmdSubT   = 0x4A, // 'J'
-            WriteCmdMisc   = 0x4C, // 'L'
+            WriteCmd1D     = Commands.APP_MEMWR_1D,
+            WriteCmd2D     = Commands.APP_MEMWR_2D,
+            WriteCmd2DUser = Commands.APP_MEMWR_2D,
+            WriteCmdSubT   = Commands.APP_MEMWR_SUBT,
+            WriteCmdMisc   = Commands.APP_MEMWR_MISC,
 
-            UnlockCmd = 0x30, // '0'
+            UnlockCmd = Commands.APP_UNLOCK,
 
             RpmLimitAddr       = 12,
             ShiftRpmLimitAddr  = 108,
@@ -125,19 +125,19 @@ public sealed class GenerationConfig
         },
         GenerationType.Gen3 => new GenerationConfig
         {
-            ReadCmd1D      = 0x43, // 'C'
-            ReadCmd2D      = 0x41, // 'A'
-            ReadCmd2DUser  = 0x45, // 'E' — DIFFERENT from Gen-1/2
-            ReadCmdSubT    = 0x42, // 'B'
-            ReadCmdMisc    = 0x44, // 'D'
+            ReadCmd1D      = Commands.APP_MEMRD_1D,
+            ReadCmd2D      = Commands.APP_MEMRD_2D,
+            ReadCmd2DUser  = Commands.APP_MEMRD_2D_USER, // DIFFERENT from Gen-1/2
+            ReadCmdSubT    = Commands.APP_MEMRD_SUBT,
+            ReadCmdMisc    = Commands.APP_MEMRD_MISC,
 
-            WriteCmd1D     = 0x4B, // 'K'
-            WriteCmd2D     = 0x49, // 'I'
-            WriteCmd2DUser = 0x4D, // 'M' — DIFFERENT from Gen-1/2
-            WriteCmdSubT   = 0x4A, // 'J'
-            WriteCmdMisc   = 0x4C, // 'L'
+            WriteCmd1D     = Commands.APP_MEMWR_1D,
+            WriteCmd2D     = Commands.APP_MEMWR_2D,
+            WriteCmd2DUser = Commands.APP_MEMWR_2D_USER, // DIFFERENT from Gen-1/2
+            WriteCmdSubT   = Commands.APP_MEMWR_SUBT,
+            WriteCmdMisc   = Commands.APP_MEMWR_MISC,
 
-            UnlockCmd = 0x33, // '3'
+            UnlockCmd = Commands.APP_UNLOCK2,
 
             RpmLimitAddr         = 12,
             ShiftRpmLimitAddr    = 108,

@@ -79,7 +79,7 @@ public static class PacketBuilder
         byte[] payload = new byte[1 + parameters.Length];
         payload[0] = command;
         parameters.CopyTo(payload.AsSpan(1));
-        return Build(tlType: 0x02, seqNum, payload);
+        return Build(tlType: Commands.TL_NONPOSTED, seqNum, payload);
     }
 
     /// <summary>
@@ -87,25 +87,25 @@ public static class PacketBuilder
     /// Used for CMD 113/114 (Monitor stream lifecycle).
     /// </summary>
     public static byte[] BuildStreaming(byte command)
-        => Build(tlType: 0x04, seqNum: 0x00, new[] { command });
+        => Build(tlType: Commands.TL_STREAMING, seqNum: 0x00, new[] { command });
 
     /// <summary>
     /// Builds CMD 113 — MonitorStartAllStream (TL=0x04, Seq=0x00).
     /// Starts the telemetry stream.
     /// </summary>
-    public static byte[] BuildMonStart() => BuildStreaming(0x71);
+    public static byte[] BuildMonStart() => BuildStreaming(Commands.APP_MON_START);
 
     /// <summary>
     /// Builds CMD 114 — MonitorStopAllStream (TL=0x04, Seq=0x00).
     /// Stops the telemetry stream.
     /// </summary>
-    public static byte[] BuildMonStop() => BuildStreaming(0x72);
+    public static byte[] BuildMonStop() => BuildStreaming(Commands.APP_MON_STOP);
 
     /// <summary>
     /// Builds a CMD 55 (ReadInfo) request (TL=0x02) with 7 zero parameter bytes.
     /// </summary>
     public static byte[] BuildReadInfo(byte seqNum)
-        => BuildNonPosted(seqNum, 0x37, new byte[7]);
+        => BuildNonPosted(seqNum, Commands.APP_READ_INFO, new byte[7]);
 
     /// <summary>
     /// Parses a response frame received from the ECU.
@@ -158,7 +158,7 @@ public static class PacketBuilder
     /// Determines whether a raw frame is a diagnostics frame (TL=0x04, CMD=0x70).
     /// </summary>
     public static bool IsDiagnosticsFrame(ReadOnlySpan<byte> frame)
-        => frame.Length >= 9 && frame[4] == 0x04 && frame[8] == 0x70;
+        => frame.Length >= 9 && frame[4] == Commands.TL_STREAMING && frame[8] == Commands.APP_MONITORING;
 
     // -----------------------------------------------------------------------
 
