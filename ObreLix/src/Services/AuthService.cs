@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using VelteVan.Core.BLE;
+using VelteVan.Core.Protocol;
 using ObreLix.ViewModels.Dialogs;
 using ObreLix.Views.Dialogs;
 
@@ -115,9 +116,9 @@ public sealed class AuthService : IAuthService
                 return UnlockResult.Ok();
             }
 
-            // Response code 0xFF gets the plain wrong-password text. Any other code is shown as
+            // Response code APP_LOCKED gets the plain wrong-password text. Any other code is shown as
             // two hex digits, e.g. 5 as "0x05".
-            lastError = result.ResponseCode == 0xFF
+            lastError = result.ResponseCode == Commands.APP_LOCKED
                 ? "Incorrect password. Please try again."
                 : $"Unlock failed (0x{result.ResponseCode:X2}). Please try again.";
         }

@@ -97,7 +97,7 @@ public partial class ConnectViewModel : ObservableObject, IDisposable
                 {
                     // Devices are matched by Address, so repeated advertisements from one unit
                     // replace its entry instead of adding duplicates.
-                    var existing = System.Linq.Enumerable.FirstOrDefault(Devices, d => d.Address == device.Address);
+                    var existing = Devices.FirstOrDefault(d => d.Address == device.Address);
                     if (existing != null) Devices[Devices.IndexOf(existing)] = device;
                     else Devices.Add(device);
                 });

@@ -22,8 +22,8 @@ public partial class GaugeSlotViewModel : ObservableObject
     public void AssignChannel(DiagChannel channel)
     {
         Channel = channel;
-        Label   = DiagChannelExtensions.GetLabel(channel);
-        Unit    = DiagChannelExtensions.GetUnit(channel);
+        Label   = channel.GetLabel();
+        Unit    = channel.GetUnit();
         // The previous channel's reading is cleared, so it never shows under the new label.
         Value   = "—";
     }
@@ -32,5 +32,5 @@ public partial class GaugeSlotViewModel : ObservableObject
     /// The reading always comes from the currently assigned channel.
     /// </summary>
     public void UpdateFromFrame(DiagnosticsFrame frame)
-        => Value = DiagChannelExtensions.GetValue(Channel, frame);
+        => Value = Channel.GetValue(frame);
 }

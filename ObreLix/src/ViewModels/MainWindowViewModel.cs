@@ -87,14 +87,13 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// For example, FwVersion 3 and HwVersion 2 show as "FW 3  HW 2". BikeModel is cast to int for
-    /// the registry lookup.
+    /// For example, FwVersion 3 and HwVersion 2 show as "FW 3  HW 2".
     /// </summary>
     public void OnDeviceConnected(BleDeviceInfo device, EcuInfo info)
     {
         DeviceName   = device.Name;
         FirmwareInfo = $"FW {info.FwVersion}  HW {info.HwVersion}";
-        BikeInfo     = BikeRegistry.GetDisplayName(info.BikeManufacturer, (int)info.BikeModel);
+        BikeInfo     = BikeRegistry.GetDisplayName(info.BikeManufacturer, info.BikeModel);
         StatusRight  = $"Flash writes: {info.FlashWriteCount}";
     }
 

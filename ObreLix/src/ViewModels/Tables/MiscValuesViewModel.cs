@@ -149,8 +149,8 @@ public partial class MiscValuesViewModel : ObservableObject, IDisposable
         SelectedSection = null;
         if (_misc is null) return;
 
-        var groupByBlock   = new System.Collections.Generic.Dictionary<MiscBlock, MiscBlockGroupViewModel>();
-        var sectionBySlot  = new System.Collections.Generic.Dictionary<(MiscBlock, string), MiscSectionViewModel>();
+        var groupByBlock   = new Dictionary<MiscBlock, MiscBlockGroupViewModel>();
+        var sectionBySlot  = new Dictionary<(MiscBlock, string), MiscSectionViewModel>();
 
         // Groups and sections appear in the registry order in which they are first met.
         foreach (var field in MiscFieldRegistry.All)

@@ -15,7 +15,7 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
     /// <summary>
     /// The grid, paste, harvest and population loops all assume exactly this many points per table.
     /// </summary>
-    private const int N = 8;
+    private const int PointCount = OneDimTable.PointCount;
 
     private readonly IBleService _ble;
     private readonly ISessionService _session;
@@ -43,7 +43,7 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
         _ble = ble;
         _session = session;
         // The eight cells are created once and rewritten in place by PopulateGrid and ClearGrid.
-        for (int c = 0; c < N; c++) Cells.Add(new TuningTableCellViewModel { Row = 0, Col = c });
+        for (int c = 0; c < PointCount; c++) Cells.Add(new TuningTableCellViewModel { Row = 0, Col = c });
         RebuildNavTree();
     }
 
@@ -397,7 +397,7 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
             int col = start + i;
             // Pasting past the last column truncates: five values pasted at column 6 fill only 6
             // and 7.
-            if (col >= N) break;
+            if (col >= PointCount) break;
             SetCellValue(Cells[col], _clipboard[i]);
             pasted.Add(Cells[col]);
         }
@@ -505,7 +505,7 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
         int rm = OneDimDisplay.EffectiveMultiplier(t.RawMultiplier);
         int cm = OneDimDisplay.EffectiveMultiplier(t.ConvMultiplier);
         AxisHeaders.Clear();
-        for (int c = 0; c < N; c++)
+        for (int c = 0; c < PointCount; c++)
             AxisHeaders.Add(new AxisHeaderViewModel
             {
                 Index = c,
@@ -513,15 +513,15 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
                 Value = t.RawAxis[c],
                 DisplayValue = ((long)t.RawAxis[c] * rm).ToString(),
             });
-        for (int c = 0; c < N; c++)
+        for (int c = 0; c < PointCount; c++)
         {
             var cell = Cells[c];
             cell.RawValue = t.ConvValues[c];
             cell.DisplayValue = ((long)t.ConvValues[c] * cm).ToString();
             cell.Background = CellBg;
-            cell.Foreground = System.Windows.Media.Brushes.White;
+            cell.Foreground = Brushes.White;
             cell.IsSelected = false;
-            cell.SelectionBorder = new System.Windows.Thickness(0);
+            cell.SelectionBorder = new Thickness(0);
         }
         MetaSummary = BuildMeta(t);
         CurveInvalidated?.Invoke();
@@ -535,7 +535,7 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
             cell.RawValue = 0;
             cell.DisplayValue = string.Empty;
             cell.IsSelected = false;
-            cell.SelectionBorder = new System.Windows.Thickness(0);
+            cell.SelectionBorder = new Thickness(0);
         }
         MetaSummary = string.Empty;
         CurveInvalidated?.Invoke();
@@ -545,9 +545,9 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
     {
         var t = entry.Table;
         if (t == null) return;
-        for (int c = 0; c < N; c++)
+        for (int c = 0; c < PointCount; c++)
             t.ConvValues[c] = (int)Math.Round(Cells[c].RawValue);
-        for (int c = 0; c < N && c < AxisHeaders.Count; c++)
+        for (int c = 0; c < PointCount && c < AxisHeaders.Count; c++)
             t.RawAxis[c] = AxisHeaders[c].Value;
     }
 
@@ -563,7 +563,7 @@ public partial class OneDimTablesViewModel : ObservableObject, IDisposable
 
     private static Brush MakeFrozen(byte r, byte g, byte b)
     {
-        var brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
+        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
         brush.Freeze();
         return brush;
     }

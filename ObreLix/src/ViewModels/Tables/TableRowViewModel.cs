@@ -18,6 +18,6 @@ public sealed class SubTableRowViewModel
     /// <summary>Load (Y-axis) header label for this row (e.g. load kPa or RPM).</summary>
     public string LoadHeader { get; init; } = string.Empty;
 
-    /// <summary>RPM bin cells (index 0..SubTable.RpmBinCount-1).</summary>
+    /// <summary>RPM bin cells (index 0..SubTable.Cols-1).</summary>
     public TuningTableCellViewModel[] Cells { get; init; } = Array.Empty<TuningTableCellViewModel>();
 }

@@ -45,10 +45,10 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
     /// The main grid is 8 rows by 24 columns (192 cells), and the subtable is 4 rows by 6 columns
     /// (24 cells). The byte buffers in the harvest methods depend on these sizes.
     /// </summary>
-    private const int Cols    = 24;
-    private const int Rows_   = 8;
-    private const int SubCols = 6;
-    private const int SubRows_= 4;
+    private const int Cols        = TuningTable.Cols;
+    private const int RowCount    = TuningTable.Rows;
+    private const int SubCols     = SubTable.Cols;
+    private const int SubRowCount = SubTable.Rows;
 
     // ── State ──────────────────────────────────────────────────────────────
     [ObservableProperty] private bool _isReading;
@@ -179,11 +179,11 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
 
     private void InitCellGrids()
     {
-        for (int r = 0; r < Rows_; r++)
+        for (int r = 0; r < RowCount; r++)
             for (int c = 0; c < Cols; c++)
                 Cells.Add(new TuningTableCellViewModel { Row = r, Col = c });
 
-        for (int r = 0; r < SubRows_; r++)
+        for (int r = 0; r < SubRowCount; r++)
             for (int c = 0; c < SubCols; c++)
                 SubCells.Add(new TuningTableCellViewModel { Row = r, Col = c });
     }
@@ -268,16 +268,15 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
 
         if (entry.EntryType == TableEntryType.TuningTable)
         {
-            // The table is fetched in two chunks: the first 0x7F bytes, then the rest.
-            var r1 = await _ble.ReadTable2DAsync(entry.Address, 0x7F, entry.IsUserTable);
+            // The table is fetched in two chunks: the first SplitFirstLength bytes, then the rest.
+            var r1 = await _ble.ReadTable2DAsync(entry.Address, TuningTable.SplitFirstLength, entry.IsUserTable);
             if (!r1.Success) { StatusMessage = "Read failed: " + r1.ErrorMessage; return false; }
 
             // Part 2 starts 128 bytes past the base address, not 127. For example, Address 0x1000
             // gives part 2 at 0x1080. The ushort cast wraps an address past 0xFFFF back to the
             // bottom of the range.
-            var part2Addr = (ushort)(entry.Address + 0x7F + 1);
-            byte p2Len    = 100;
-            var r2 = await _ble.ReadTable2DAsync(part2Addr, p2Len, entry.IsUserTable);
+            var part2Addr = (ushort)(entry.Address + TuningTable.SplitFirstLength + 1);
+            var r2 = await _ble.ReadTable2DAsync(part2Addr, 100, entry.IsUserTable);
             if (!r2.Success) { StatusMessage = "Read part 2 failed: " + r2.ErrorMessage; return false; }
 
             entry.TuningTable = TuningTable.FromSplitResponses(r1.Payload, r2.Payload);
@@ -286,12 +285,11 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
         else if (entry.EntryType == TableEntryType.AfrTable)
         {
             // AFR tables use the same chunked read, always from the base tables.
-            var r1 = await _ble.ReadTable2DAsync(entry.Address, 0x7F, userTable: false);
+            var r1 = await _ble.ReadTable2DAsync(entry.Address, AfrTable.SplitFirstLength, userTable: false);
             if (!r1.Success) { StatusMessage = "Read failed: " + r1.ErrorMessage; return false; }
 
-            var part2Addr = (ushort)(entry.Address + 0x7F + 1);
-            byte p2Len    = 100;
-            var r2 = await _ble.ReadTable2DAsync(part2Addr, p2Len, userTable: false);
+            var part2Addr = (ushort)(entry.Address + AfrTable.SplitFirstLength + 1);
+            var r2 = await _ble.ReadTable2DAsync(part2Addr, 100, userTable: false);
             if (!r2.Success) { StatusMessage = "Read part 2 failed: " + r2.ErrorMessage; return false; }
 
             entry.AfrTable = AfrTable.FromSplitResponses(r1.Payload, r2.Payload);
@@ -340,7 +338,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
                 // written to the unit.
                 if (!w1.Success) { StatusMessage = "Write failed: " + w1.ErrorMessage; return; }
 
-                var part2Addr = (ushort)(entry.Address + 0x7F + 1);
+                var part2Addr = (ushort)(entry.Address + TuningTable.SplitFirstLength + 1);
                 var w2 = await _ble.WriteTable2DAsync(part2Addr, p2, entry.IsUserTable);
                 if (!w2.Success) { StatusMessage = "Write part 2 failed: " + w2.ErrorMessage; return; }
             }
@@ -352,7 +350,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
                 var w1 = await _ble.WriteTable2DAsync(entry.Address, p1, userTable: false);
                 if (!w1.Success) { StatusMessage = "Write failed: " + w1.ErrorMessage; return; }
 
-                var part2Addr = (ushort)(entry.Address + 0x7F + 1);
+                var part2Addr = (ushort)(entry.Address + AfrTable.SplitFirstLength + 1);
                 var w2 = await _ble.WriteTable2DAsync(part2Addr, p2, userTable: false);
                 if (!w2.Success) { StatusMessage = "Write part 2 failed: " + w2.ErrorMessage; return; }
             }
@@ -559,7 +557,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
                 int rr = r0 + r, cc = c0 + c;
                 // Only the bottom and right edges need a check because the anchor row and column
                 // are never negative. Cells that fall off the grid are skipped, not wrapped.
-                if (rr >= Rows_ || cc >= Cols) continue;
+                if (rr >= RowCount || cc >= Cols) continue;
                 // Cells is row-major because InitCellGrids adds row by row, so row 2, column 5 is
                 // index 2 * 24 + 5 = 53. Changing the init order breaks every index calculation
                 // like this one.
@@ -803,7 +801,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
         {
             var t = entry.TuningTable;
             BuildAxisHeaders(t.RpmValues, t.LoadValues);
-            for (int r = 0; r < Rows_; r++)
+            for (int r = 0; r < RowCount; r++)
                 for (int c = 0; c < Cols; c++)
                 {
                     var cell          = Cells[r * Cols + c];
@@ -812,7 +810,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
                     RefreshCellColor(cell, entry);
                 }
             // Build row view models so each grid row is [LoadHeader | cells]
-            for (int r = 0; r < Rows_; r++)
+            for (int r = 0; r < RowCount; r++)
             {
                 var cells = Enumerable.Range(0, Cols).Select(c => Cells[r * Cols + c]).ToArray();
                 Rows.Add(new TableRowViewModel { LoadHeader = LoadHeaders[r], Cells = cells });
@@ -822,7 +820,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
         {
             var t = entry.AfrTable;
             BuildAxisHeaders(t.RpmValues, t.LoadValues);
-            for (int r = 0; r < Rows_; r++)
+            for (int r = 0; r < RowCount; r++)
                 for (int c = 0; c < Cols; c++)
                 {
                     var cell          = Cells[r * Cols + c];
@@ -830,7 +828,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
                     cell.DisplayValue = cell.RawValue.ToString("F1");
                     RefreshCellColor(cell, entry);
                 }
-            for (int r = 0; r < Rows_; r++)
+            for (int r = 0; r < RowCount; r++)
             {
                 var cells = Enumerable.Range(0, Cols).Select(c => Cells[r * Cols + c]).ToArray();
                 Rows.Add(new TableRowViewModel { LoadHeader = LoadHeaders[r], Cells = cells });
@@ -879,9 +877,9 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
             }
             SubRpmHeaders.Add($"{lo}\n{hi}");
         }
-        for (int r = 0; r < SubRows_; r++) SubLoadHeaders.Add(SubTable.DefaultLoadAxis[r].ToString());
+        for (int r = 0; r < SubRowCount; r++) SubLoadHeaders.Add(SubTable.DefaultLoadAxis[r].ToString());
 
-        for (int r = 0; r < SubRows_; r++)
+        for (int r = 0; r < SubRowCount; r++)
             for (int c = 0; c < SubCols; c++)
             {
                 var cell          = SubCells[r * SubCols + c];
@@ -892,7 +890,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
                 cell.Background   = new SolidColorBrush(Color.FromRgb(34, 38, 43));
                 cell.Foreground   = Brushes.White;
             }
-        for (int r = 0; r < SubRows_; r++)
+        for (int r = 0; r < SubRowCount; r++)
         {
             var cells = Enumerable.Range(0, SubCols).Select(c => SubCells[r * SubCols + c]).ToArray();
             SubRows.Add(new SubTableRowViewModel { LoadHeader = SubTable.DefaultLoadAxis[r].ToString(), Cells = cells });
@@ -927,7 +925,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
         {
             // 192 bytes is the 8 × 24 grid. Cell i maps to byte i in the same row-major order as
             // Cells.
-            var data   = new byte[192];
+            var data   = new byte[TuningTable.DataBytes];
             bool signed = entry.TuningTable.IsSigned;
             for (int i = 0; i < Cells.Count; i++)
             {
@@ -940,7 +938,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
         }
         else if (entry.EntryType == TableEntryType.AfrTable && entry.AfrTable is not null)
         {
-            var m = new byte[192];
+            var m = new byte[AfrTable.DataBytes];
             for (int i = 0; i < Cells.Count; i++)
                 m[i] = (byte)(Cells[i].RawValue * 10.0);
             entry.AfrTable = entry.AfrTable with { Data = m };
@@ -951,7 +949,7 @@ public partial class TuningTablesViewModel : ObservableObject, IDisposable
     {
         if (subEntry.SubTable is null) return;
         // 24 bytes is the 4 × 6 subtable. Every value is written as a signed byte.
-        var data = new byte[24];
+        var data = new byte[SubTable.DataBytes];
         for (int i = 0; i < SubCells.Count; i++)
             data[i] = unchecked((byte)(sbyte)(int)SubCells[i].RawValue);
         subEntry.SubTable = subEntry.SubTable with { Data = data };
