@@ -287,7 +287,7 @@ public partial class OneDimTablesView : UserControl
 
         // Example: width 232 plots x from 16 to 216, so an axis value of 50 on a 0..100 axis maps
         // to 116.
-        System.Windows.Point Map(int i) => new(
+        Point Map(int i) => new(
             x0 + ((xs[i] - xmin) / (xmax - xmin)) * (x1 - x0),
             y1 - ((ys[i] - ymin) / (ymax - ymin)) * (y1 - y0));
 
@@ -343,14 +343,14 @@ public partial class OneDimTablesView : UserControl
             if (d is FrameworkElement fe &&
                 fe.DataContext is TuningTableCellViewModel cell)
                 return cell;
-            d = System.Windows.Media.VisualTreeHelper.GetParent(d);
+            d = VisualTreeHelper.GetParent(d);
         }
         return null;
     }
 
-    private TuningTableCellViewModel? CellAtPoint(System.Windows.Point p)
+    private TuningTableCellViewModel? CellAtPoint(Point p)
     {
-        var hit = System.Windows.Media.VisualTreeHelper.HitTest(ValueRowHost, p);
+        var hit = VisualTreeHelper.HitTest(ValueRowHost, p);
         return hit is null ? null : CellFromSource(hit.VisualHit);
     }
 
