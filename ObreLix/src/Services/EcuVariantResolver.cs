@@ -10,10 +10,10 @@ public static class EcuVariantResolver
     // Key = (BikeManufacturer, BikeModel)
     private static readonly HashSet<(byte Mfr, byte Model)> TwoCylinderR15 = new()
     {
-        (0x01, 10),
-        (0x01, 25),
-        (0x01, 26),
-        (0x01, 11),
+        (BikeRegistry.Yamaha, 10),
+        (BikeRegistry.Yamaha, 25),
+        (BikeRegistry.Yamaha, 26),
+        (BikeRegistry.Yamaha, 11),
     };
 
     private static readonly HashSet<(byte Mfr, byte Model)> TwoCylinder = new()
